@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Text;
 using System.Xml;
 
@@ -13,6 +14,7 @@ namespace Quanonor.PocketPC.Stylish {
 
 		private bool showDisclaimer;
 		private bool showWelcomeScreen;
+		private IPAddress broadcastAddress;
 
 		static Settings() {
 			// Loaded once, when the type is first used; a missing or unreadable file gives the
@@ -35,19 +37,24 @@ namespace Quanonor.PocketPC.Stylish {
 
 				// Elements may come in any order; unknown or unparsable values keep their
 				// defaults.
-				do {
+				// Nodes that are not read here, such as line breaks or unknown elements, are skipped.
+				while(reader.NodeType != XmlNodeType.EndElement && !reader.EOF) {
 					if(reader.Name.Equals("ShowDisclaimer")) {
 						try {
 							settings.ShowDisclaimer = bool.Parse(reader.ReadElementString());
 						} catch {}
-					}
-
-					if (reader.Name.Equals("ShowWelcomeScreen")) {
+					} else if (reader.Name.Equals("ShowWelcomeScreen")) {
 						try {
 							settings.ShowWelcomeScreen = bool.Parse(reader.ReadElementString());
 						} catch { }
+					} else if (reader.Name.Equals("BroadcastAddress")) {
+						try {
+							settings.BroadcastAddress = IPAddress.Parse(reader.ReadElementString());
+						} catch { }
+					} else {
+						reader.Skip();
 					}
-				} while(reader.NodeType != XmlNodeType.EndElement);
+				}
 
 				reader.ReadEndElement();
 			} catch {
@@ -76,6 +83,7 @@ namespace Quanonor.PocketPC.Stylish {
 
 				writer.WriteElementString("ShowDisclaimer", this.ShowDisclaimer.ToString());
 				writer.WriteElementString("ShowWelcomeScreen", this.ShowWelcomeScreen.ToString());
+				writer.WriteElementString("BroadcastAddress", this.BroadcastAddress.ToString());
 
 				writer.WriteEndElement();
 			} catch {
@@ -95,6 +103,7 @@ namespace Quanonor.PocketPC.Stylish {
 
 			this.showDisclaimer = true;
 			this.showWelcomeScreen = true;
+			this.broadcastAddress = IPAddress.Broadcast;
 		}
 
 		public Settings Clone() {
@@ -102,6 +111,7 @@ namespace Quanonor.PocketPC.Stylish {
 
 			newSettings.showDisclaimer = this.showDisclaimer;
 			newSettings.showWelcomeScreen = this.showWelcomeScreen;
+			newSettings.broadcastAddress = this.broadcastAddress;
 
 			return newSettings;
 		}
@@ -120,6 +130,12 @@ namespace Quanonor.PocketPC.Stylish {
 			get { return this.showWelcomeScreen; }
 
 			set { this.showWelcomeScreen = value; }
+		}
+
+		public IPAddress BroadcastAddress {
+			get { return this.broadcastAddress; }
+
+			set { this.broadcastAddress = value; }
 		}
 	}
 }

@@ -240,7 +240,8 @@ namespace Quanonor.PocketPC.Stylish.Server
 		private void MainForm_HandleCreated(object sender, EventArgs e)
 		{
 			activeMenuItem.Checked = true;
-			Hide();
+			// posted, so that it runs after Application.Run has shown the window
+			BeginInvoke(new MethodInvoker(Hide));
 			SetActive();
 		}
 

@@ -160,7 +160,7 @@ namespace Quanonor.PocketPC.Stylish.Client
 			try
 			{
 				this.UdpSocket.SendTo(new byte[] { 0xff },
-					new IPEndPoint(IPAddress.Broadcast, 61000));
+					new IPEndPoint(Settings.Default.BroadcastAddress, 61000));
 			}
 			catch
 			{
@@ -289,11 +289,11 @@ namespace Quanonor.PocketPC.Stylish.Client
 				}
 				else
 				{
-					ipAddresses.Add(reader.ReadInt32());
+					ipAddresses.Add((long) reader.ReadUInt32());
 				}
 			}
 			bool found = false;
-			foreach (int _ipAddress in ipAddresses)
+			foreach (long _ipAddress in ipAddresses)
 			{
 				if (_ipAddress == ep.Address.Address)
 				{

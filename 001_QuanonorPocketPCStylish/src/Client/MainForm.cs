@@ -214,7 +214,93 @@ namespace Quanonor.PocketPC.Stylish.Client {
         #region Mouse input
 
         private void mouseUpTimer_Tick(object sender, EventArgs e) {
+            // A tap sends one mouse-up only.
+            mouseUpTimer.Enabled = false;
+
             SendMouseUp();
+        }
+
+        /// <summary>
+        /// A tap on a shown icon runs its action and starts no input; lastMouseDownPosition stays
+        /// NullPoint until the stylus goes down outside the icons.
+        /// </summary>
+        private void MainForm_MouseDown(object sender, MouseEventArgs e) {
+            lastMouseDownPosition = NullPoint;
+
+            if(IsPopup) {
+                for(int i = 0; i < shortcutIcons.Length; i++) {
+                    // absolute/relative are neither drawn nor hit in whiteboard mode
+                    if(inputMode == InputMode.Whiteboard && (i == 4 || i == 5)) {
+                        continue;
+                    }
+
+                    if(shortcutIcons[i].Bounds.Contains(e.X, e.Y)) {
+                        shortcutIcons[i].Click();
+                        return;
+                    }
+                }
+            }
+
+            lastMousePosition = new Point(e.X, e.Y);
+            lastMouseDownPosition = lastMousePosition;
+
+            if(inputMode == InputMode.Whiteboard) {
+                SendWhiteboard(e.X, e.Y);
+            } else if(isAbsolute) {
+                SendAbsolute((float)e.X / this.Width, (float)e.Y / this.Height);
+            }
+        }
+
+        private void MainForm_MouseMove(object sender, MouseEventArgs e) {
+            if(e.Button == MouseButtons.None || lastMouseDownPosition == NullPoint) {
+                return;
+            }
+
+            if(inputMode == InputMode.Whiteboard) {
+                SendWhiteboard(e.X, e.Y);
+            } else if(isAbsolute) {
+                SendAbsolute((float)e.X / this.Width, (float)e.Y / this.Height);
+            } else {
+                SendRelative(e.X - lastMousePosition.X, e.Y - lastMousePosition.Y);
+            }
+
+            lastMousePosition = new Point(e.X, e.Y);
+        }
+
+        /// <summary>
+        /// An up less than SingleClickSize pixels from the down is a tap. Taps in the edge strips
+        /// are kept for the popup toggle (FirstRegion, then SecondRegion) and click nothing.
+        /// </summary>
+        private void MainForm_MouseUp(object sender, MouseEventArgs e) {
+            if(lastMouseDownPosition == NullPoint) {
+                return;
+            }
+
+            int dx = e.X - lastMouseDownPosition.X;
+            int dy = e.Y - lastMouseDownPosition.Y;
+            bool isTap = dx * dx + dy * dy < SingleClickSize * SingleClickSize;
+            bool isRegionTap = isTap && (FirstRegion.Contains(lastMouseDownPosition) || SecondRegion.Contains(lastMouseDownPosition));
+
+            if(inputMode == InputMode.Whiteboard) {
+                SendWhiteboard(-1, -1);
+            } else if(isTap && !isRegionTap) {
+                SendMouseDown();
+                mouseUpTimer.Enabled = true;
+            }
+
+            if(isTap) {
+                if(FirstRegion.Contains(lastMouseDownPosition)) {
+                    isFirstRegionClicked = true;
+                } else {
+                    if(isFirstRegionClicked && SecondRegion.Contains(lastMouseDownPosition)) {
+                        IsPopup = !IsPopup;
+                    }
+
+                    isFirstRegionClicked = false;
+                }
+            }
+
+            lastMouseDownPosition = NullPoint;
         }
 
         /// <summary>
@@ -499,8 +585,7 @@ namespace Quanonor.PocketPC.Stylish.Client {
             Point lastPoint;
             lastPoint = NullPoint;
 
-            // FromArgb(int) with 0x999999 has an alpha byte of zero.
-            Pen pendingPen = new Pen(Color.FromArgb(0x999999));
+            Pen pendingPen = new Pen(Color.FromArgb(unchecked((int)0xFF999999)));
 
             if(whiteboardBitmap != null) {
                 g.DrawImage(whiteboardBitmap, 0, 0);
@@ -593,7 +678,7 @@ namespace Quanonor.PocketPC.Stylish.Client {
             
             icons.Add(new ShortcutIcon(new Rectangle(200, 280, 32, 32), "Quanonor.PocketPC.Stylish.Client.close.gif", string.Empty, Color.Black, new EventHandler(CloseIcon_Clicked)));
             
-            icons.Add(new ShortcutIcon(new Rectangle(200, 240, 32, 32), "Quanonor.PocketPC.Stylish.Client.connect.gif", string.Empty, Color.FromArgb(0x66CCFF), new EventHandler(ConnectionsIcon_Clicked)));
+            icons.Add(new ShortcutIcon(new Rectangle(200, 240, 32, 32), "Quanonor.PocketPC.Stylish.Client.connect.gif", string.Empty, Color.FromArgb(unchecked((int)0xFF66CCFF)), new EventHandler(ConnectionsIcon_Clicked)));
             
             icons.Add(new ShortcutIcon(new Rectangle(200, 200, 32, 32), "Quanonor.PocketPC.Stylish.Client.mouse.gif", string.Empty, Color.Fuchsia, new EventHandler(MouseIcon_Clicked)));
 
