@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Net;
 using System.Threading;
 using System.Windows.Forms;
@@ -11,7 +12,7 @@ using Xunit;
 /// </summary>
 class Client : IDisposable
 {
-	public readonly Thread Thread;
+	public readonly ManualResetEvent Ended;
 	public MainForm Form;
 
 	public Client(bool firstStart = false)
@@ -20,21 +21,33 @@ class Client : IDisposable
 		Settings.Default.ShowDisclaimer = firstStart;
 		Settings.Default.ShowWelcomeScreen = firstStart;
 		Connector.Default.Close();
-		Thread = Ui.Start(() => EntryPoint.Main(new string[0]));
+		Ended = Ui.Start(() => EntryPoint.Main(new string[0]), false);
 		if (!firstStart)
 			Form = Ui.Form<MainForm>();
 	}
 
-	/// <summary>Raises a stylus event on the form: OnMouseDown, OnMouseMove or OnMouseUp.</summary>
-	public void Stylus(string onEvent, int x, int y)
-	{
-		Ui.Do(Form, () => Ui.Call(Form, onEvent, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0)));
-	}
-
 	public void Tap(int x, int y)
 	{
-		Stylus("OnMouseDown", x, y);
-		Stylus("OnMouseUp", x, y);
+		Stroke(new Point(x, y));
+	}
+
+	/// <summary>Down on the first point, moves to the others, up on the last, in one go.</summary>
+	public void Stroke(params Point[] points)
+	{
+		Ui.Do(Form, () =>
+		{
+			Ui.Call(Form, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, points[0].X, points[0].Y, 0));
+			for (int i = 1; i < points.Length; i++)
+				Ui.Call(Form, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, points[i].X, points[i].Y, 0));
+			Point last = points[points.Length - 1];
+			Ui.Call(Form, "OnMouseUp", new MouseEventArgs(MouseButtons.Left, 1, last.X, last.Y, 0));
+		});
+	}
+
+	/// <summary>Raises OnKeyDown or OnKeyUp on the form.</summary>
+	public void Key(string onEvent, Keys key)
+	{
+		Ui.Do(Form, () => Ui.Call(Form, onEvent, new KeyEventArgs(key)));
 	}
 
 	/// <summary>
@@ -59,6 +72,6 @@ class Client : IDisposable
 	{
 		Connector.Default.Close();
 		if (Form != null)
-			Ui.Close(Thread, Form);
+			Ui.Close(Ended, Form);
 	}
 }

@@ -34,7 +34,7 @@ public class StartTests
 		DisclaimerForm disclaimer = Ui.Form<DisclaimerForm>();
 		Ui.Click(disclaimer, "disagreeButton");
 
-		Assert.True(client.Thread.Join(5000));
+		Assert.True(client.Ended.WaitOne(5000));
 		Assert.False(Ui.IsOpen(typeof(WelcomeForm)));
 	}
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Drawing;
 using System.Net;
 using System.Net.Sockets;
@@ -19,14 +20,46 @@ static class Ui
 {
 	const BindingFlags Members = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
-	/// <summary>Runs a program's Main on a new UI thread.</summary>
-	public static Thread Start(Action main)
+	static readonly BlockingCollection<Action> Mains = new BlockingCollection<Action>();
+	static Thread mainsThread;
+
+	/// <summary>
+	/// Runs a program's Main on a UI thread of its own, or on the one that all such runs share;
+	/// the handle is set when Main returns. Mono's WindowsFormsSynchronizationContext only serves
+	/// the first thread that used it, so a program that posts to it must share.
+	/// </summary>
+	public static ManualResetEvent Start(Action main, bool shared)
 	{
-		Thread thread = new Thread(() => main());
+		ManualResetEvent ended = new ManualResetEvent(false);
+		Action run = () =>
+		{
+			try
+			{
+				main();
+			}
+			finally
+			{
+				ended.Set();
+			}
+		};
+		if (shared)
+		{
+			Mains.Add(run);
+			if (mainsThread != null)
+				return ended;
+			run = () =>
+			{
+				foreach (Action next in Mains.GetConsumingEnumerable())
+					next();
+			};
+		}
+		Thread thread = new Thread(() => run());
 		thread.SetApartmentState(ApartmentState.STA);
 		thread.IsBackground = true;
 		thread.Start();
-		return thread;
+		if (shared)
+			mainsThread = thread;
+		return ended;
 	}
 
 	/// <summary>Polls until the value is there (not null, not false), for up to five seconds.</summary>
@@ -67,15 +100,24 @@ static class Ui
 		return (T)Wait(() => Find(form => form is T && form.Visible && form.IsHandleCreated), typeof(T).Name);
 	}
 
-	/// <summary>Runs on the control's UI thread and waits for the result.</summary>
+	/// <summary>
+	/// Runs on the control's UI thread and waits for the result. The test thread's context does
+	/// not flow along, so the action sees the UI thread's SynchronizationContext, as it would in
+	/// an event.
+	/// </summary>
 	public static object Do(Control control, Func<object> action)
 	{
-		return control.Invoke(action);
+		using (ExecutionContext.SuppressFlow())
+			return control.Invoke(action);
 	}
 
 	public static void Do(Control control, Action action)
 	{
-		control.Invoke(action);
+		Do(control, () =>
+		{
+			action();
+			return null;
+		});
 	}
 
 	/// <summary>
@@ -85,11 +127,12 @@ static class Ui
 	public static ManualResetEvent Post(Control control, Action action)
 	{
 		ManualResetEvent done = new ManualResetEvent(false);
-		control.BeginInvoke((Action)(() =>
-		{
-			action();
-			done.Set();
-		}));
+		using (ExecutionContext.SuppressFlow())
+			control.BeginInvoke((Action)(() =>
+			{
+				action();
+				done.Set();
+			}));
 		return done;
 	}
 
@@ -160,12 +203,12 @@ static class Ui
 		});
 	}
 
-	/// <summary>Ends the program's UI thread by closing its main form.</summary>
-	public static void Close(Thread thread, Form form)
+	/// <summary>Ends the program's Main by closing its main form.</summary>
+	public static void Close(ManualResetEvent ended, Form form)
 	{
-		if (thread.IsAlive)
+		if (!ended.WaitOne(0))
 			Post(form, form.Close);
-		thread.Join(5000);
+		ended.WaitOne(5000);
 	}
 }
 
@@ -174,7 +217,16 @@ static class Ui
 /// </summary>
 class Peer : IDisposable
 {
-	public readonly UdpClient Socket = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+	public readonly UdpClient Socket;
+
+	public Peer() : this(IPAddress.Loopback)
+	{
+	}
+
+	public Peer(IPAddress address)
+	{
+		Socket = new UdpClient(new IPEndPoint(address, 0));
+	}
 
 	public IPEndPoint EndPoint
 	{
