@@ -55,9 +55,8 @@ public class ConnectionTests
 		using (Peer server = new Peer())
 		{
 			server.Send(ClientEndPoint, Announcement("desk", "10.0.0.200"));
-			Connector.Neighbor[] neighbors = Ui.Wait(() => Array.FindAll(Connector.Default.GetNeighbors(), n => n.Name == "desk").Length == 2 ? Array.FindAll(Connector.Default.GetNeighbors(), n => n.Name == "desk") : null, "neighbors");
 			// the announcer's own address joins the announced one
-			Assert.Equal(new[] { "127.0.0.1", "10.0.0.200" }, Array.ConvertAll(neighbors, n => n.EndPoint.ToString().Replace(":61000", "")));
+			Ui.Wait(() => string.Join(" ", Array.ConvertAll(Array.FindAll(Connector.Default.GetNeighbors(), n => n.Name == "desk"), n => n.EndPoint.ToString())) == "127.0.0.1:61000 10.0.0.200:61000", "neighbors");
 
 			ManualResetEvent closed;
 			ConnectionsDialog dialog = OpenDialog(client, out closed);

@@ -40,6 +40,19 @@ class Server : IDisposable
 		Ui.Do(Form, () => Ui.Get<MenuItem>(Form, item).PerformClick());
 	}
 
+	/// <summary>Opens the blocked clients' list through the tray menu.</summary>
+	public BlockedClientsForm ViewBlockedClients()
+	{
+		Ui.Post(Form, () => Ui.Get<MenuItem>(Form, "viewBlockedClientsMenuItem").PerformClick());
+		return Ui.Form<BlockedClientsForm>();
+	}
+
+	public static void Close(Form dialog)
+	{
+		Ui.Post(dialog, dialog.Close);
+		Ui.Wait(() => !dialog.Visible, dialog.Text + " closed");
+	}
+
 	/// <summary>Sends a connect from the client and answers the prompt with a click.</summary>
 	public AcceptForm Connect(Peer client, string button)
 	{

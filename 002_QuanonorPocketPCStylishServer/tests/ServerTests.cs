@@ -53,10 +53,8 @@ public class ServerTests
 			client.Send(Server.EndPoint, 0xff);
 			Assert.NotNull(client.Receive());
 
-			Ui.Post(server.Form, () => Ui.Get<MenuItem>(server.Form, "viewBlockedClientsMenuItem").PerformClick());
-			BlockedClientsForm blockedClientsForm = Ui.Form<BlockedClientsForm>();
-			Ui.Post(blockedClientsForm, blockedClientsForm.Close);
-			Ui.Wait(() => !blockedClientsForm.Visible, "blocked clients closed");
+			BlockedClientsForm blockedClientsForm = server.ViewBlockedClients();
+			Server.Close(blockedClientsForm);
 
 			server.Menu("exitMenuItem");
 			Assert.True(server.Ended.WaitOne(5000));
@@ -106,17 +104,15 @@ public class ServerTests
 
 			// a blocked address is listed with the time left and asks no more until that passes
 			server.Connect(stranger, "blockButton");
-			Ui.Post(server.Form, () => Ui.Get<MenuItem>(server.Form, "viewBlockedClientsMenuItem").PerformClick());
-			BlockedClientsForm blockedClientsForm = Ui.Form<BlockedClientsForm>();
+			BlockedClientsForm blockedClientsForm = server.ViewBlockedClients();
 			ListViewItem item = Ui.Get<ListView>(blockedClientsForm, "rejectedClientsListView").Items[0];
 			Assert.Equal("127.0.0.2", item.Text);
 			Assert.Matches("^(299|300) seconds$", item.SubItems[1].Text);
-			Ui.Post(blockedClientsForm, blockedClientsForm.Close);
-			Ui.Wait(() => !blockedClientsForm.Visible, "blocked clients closed");
+			Server.Close(blockedClientsForm);
 
 			stranger.Send(Server.EndPoint, 0, 0, 0, 0, 16, 0, 0, 0, 0);
 			System.Threading.Thread.Sleep(500);
-			Assert.False(Ui.IsOpen(typeof(AcceptForm)) && Ui.Form<AcceptForm>().Visible);
+			Assert.Null(Ui.Find(form => form is AcceptForm && form.Visible));
 			Receiver.BlockDelay = TimeSpan.FromMilliseconds(500);
 			server.Connect(stranger, "acceptButton");
 			Receiver.BlockDelay = blockDelay;
