@@ -75,6 +75,8 @@ public class ConnectionTests
 
 			Ui.Click(dialog, "cancelButton");
 			Ui.Returns(closed);
+			// left to its finalizer, the dialog would end the program in an exception at exit
+			Assert.True(dialog.IsDisposed);
 			Assert.False(Connector.Default.IsActive);
 		}
 	}

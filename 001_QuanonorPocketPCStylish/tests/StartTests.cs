@@ -21,6 +21,7 @@ public class StartTests
 			Ui.Wait(() => !Settings.Default.ShowWelcomeScreen, "welcome screen shown");
 			// runs once Load has returned, after it saved the settings
 			Ui.Do(client.Form, () => { });
+			Assert.True(welcome.IsDisposed);
 			Settings saved = Settings.LoadFrom(Settings.Default.FileName);
 			Assert.False(saved.ShowDisclaimer);
 			Assert.False(saved.ShowWelcomeScreen);

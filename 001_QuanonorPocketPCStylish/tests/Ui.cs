@@ -25,8 +25,9 @@ static class Ui
 
 	/// <summary>
 	/// Runs a program's Main on a UI thread of its own, or on the one that all such runs share;
-	/// the handle is set when Main returns. Mono's WindowsFormsSynchronizationContext only serves
-	/// the first thread that used it, so a program that posts to it must share.
+	/// the handle is set when Main returns without an exception. Mono's
+	/// WindowsFormsSynchronizationContext only serves the first thread that used it, so a program
+	/// that posts to it must share.
 	/// </summary>
 	public static ManualResetEvent Start(Action main, bool shared)
 	{
@@ -36,10 +37,11 @@ static class Ui
 			try
 			{
 				main();
-			}
-			finally
-			{
 				ended.Set();
+			}
+			catch (Exception)
+			{
+				// Main ended in an exception: the handle stays unset, and the shared thread goes on
 			}
 		};
 		if (shared)
@@ -186,8 +188,22 @@ static class Ui
 		XCloseDisplay(display);
 	}
 
+	/// <summary>
+	/// Clicks the middle of the control once the pointer is seen there: a window that has just
+	/// been shown may not be mapped yet, and a click before that lands elsewhere.
+	/// </summary>
 	public static void Click(Control control)
 	{
+		ManualResetEvent reached = new ManualResetEvent(false);
+		MouseEventHandler moved = (sender, e) => reached.Set();
+		Do(control, () => control.MouseMove += moved);
+		int nudge = 0;
+		Wait(() =>
+		{
+			Pointer(control, control.Width / 2 + (nudge ^= 1), control.Height / 2, false);
+			return reached.WaitOne(50);
+		}, "pointer over " + control.Name);
+		Do(control, () => control.MouseMove -= moved);
 		Pointer(control, control.Width / 2, control.Height / 2, true);
 	}
 

@@ -88,6 +88,7 @@ namespace Quanonor.PocketPC.Stylish.Server
 				{
 					components.Dispose();
 				}
+				notifyIcon.Dispose();
 				DestroyBuffer();
 			}
 			base.Dispose( disposing );

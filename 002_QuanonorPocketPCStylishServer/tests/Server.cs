@@ -40,17 +40,24 @@ class Server : IDisposable
 		Ui.Do(Form, () => Ui.Get<MenuItem>(Form, item).PerformClick());
 	}
 
-	/// <summary>Opens the blocked clients' list through the tray menu.</summary>
-	public BlockedClientsForm ViewBlockedClients()
+	/// <summary>
+	/// Opens the blocked clients' list through the tray menu, hands it to the check, closes it
+	/// and waits until the menu item's handler has returned: until then, anything sent to the UI
+	/// thread runs inside the list's modal loop.
+	/// </summary>
+	public void ViewBlockedClients(Action<BlockedClientsForm> check)
 	{
-		Ui.Post(Form, () => Ui.Get<MenuItem>(Form, "viewBlockedClientsMenuItem").PerformClick());
-		return Ui.Form<BlockedClientsForm>();
-	}
-
-	public static void Close(Form dialog)
-	{
-		Ui.Post(dialog, dialog.Close);
-		Ui.Wait(() => !dialog.Visible, dialog.Text + " closed");
+		ManualResetEvent returned = Ui.Post(Form, () => Ui.Get<MenuItem>(Form, "viewBlockedClientsMenuItem").PerformClick());
+		BlockedClientsForm blockedClientsForm = Ui.Form<BlockedClientsForm>();
+		try
+		{
+			check(blockedClientsForm);
+		}
+		finally
+		{
+			Ui.Post(blockedClientsForm, blockedClientsForm.Close);
+			Ui.Returns(returned);
+		}
 	}
 
 	/// <summary>Sends a connect from the client and answers the prompt with a click.</summary>
@@ -60,12 +67,22 @@ class Server : IDisposable
 		AcceptForm acceptForm = Ui.Form<AcceptForm>();
 		Assert.Equal(client.EndPoint.Address, acceptForm.IPAddress);
 		Ui.Click(acceptForm, button);
-		Ui.Wait(() => !acceptForm.Visible, "prompt answered");
+		// the Receiver disposes the prompt once its modal loop has ended, and acts on the answer
+		Ui.Wait(() => acceptForm.IsDisposed, "prompt answered");
 		return acceptForm;
 	}
 
+	/// <summary>
+	/// Closes what a failed test left open, dialogs first, each once the one before is gone, so
+	/// that Main returns and the shared UI thread is free for the next test.
+	/// </summary>
 	public void Dispose()
 	{
+		for (Form open; (open = Ui.Find(form => form != Form && form.Visible)) != null; )
+		{
+			Ui.Post(open, open.Close);
+			Ui.Wait(() => open.IsDisposed, open.Text + " closed");
+		}
 		Ui.Close(Ended, Form);
 	}
 }

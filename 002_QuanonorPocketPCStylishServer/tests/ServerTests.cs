@@ -53,11 +53,14 @@ public class ServerTests
 			client.Send(Server.EndPoint, 0xff);
 			Assert.NotNull(client.Receive());
 
-			BlockedClientsForm blockedClientsForm = server.ViewBlockedClients();
-			Server.Close(blockedClientsForm);
+			server.ViewBlockedClients(blockedClientsForm => { });
 
+			bool iconDisposed = false;
+			Ui.Get<NotifyIcon>(server.Form, "notifyIcon").Disposed += (sender, e) => iconDisposed = true;
 			server.Menu("exitMenuItem");
 			Assert.True(server.Ended.WaitOne(5000));
+			// left to its finalizer, the icon would be removed after the X connection has closed
+			Assert.True(iconDisposed);
 		}
 	}
 
@@ -104,11 +107,13 @@ public class ServerTests
 
 			// a blocked address is listed with the time left and asks no more until that passes
 			server.Connect(stranger, "blockButton");
-			BlockedClientsForm blockedClientsForm = server.ViewBlockedClients();
-			ListViewItem item = Ui.Get<ListView>(blockedClientsForm, "rejectedClientsListView").Items[0];
-			Assert.Equal("127.0.0.2", item.Text);
-			Assert.Matches("^(299|300) seconds$", item.SubItems[1].Text);
-			Server.Close(blockedClientsForm);
+			server.ViewBlockedClients(blockedClientsForm =>
+			{
+				ListView list = Ui.Get<ListView>(blockedClientsForm, "rejectedClientsListView");
+				ListViewItem item = Ui.Wait(() => (ListViewItem)Ui.Do(list, () => list.Items.Count > 0 ? list.Items[0] : null), "blocked client listed");
+				Assert.Equal("127.0.0.2", item.Text);
+				Assert.Matches("^(299|300) seconds$", item.SubItems[1].Text);
+			});
 
 			stranger.Send(Server.EndPoint, 0, 0, 0, 0, 16, 0, 0, 0, 0);
 			System.Threading.Thread.Sleep(500);
@@ -163,7 +168,9 @@ public class ServerTests
 			server.Connect(client, "acceptButton");
 			client.Send(Server.EndPoint, Whiteboard(1, 0.1f, 0.5f, 0.9f, 0.5f, -1, -1));
 			Ui.Wait(() => server.Form.Visible, "whiteboard window open");
-			Assert.Equal(new[] { new PointF(0.1f, 0.5f), new PointF(0.9f, 0.5f), new PointF(-1, -1) }, Quanonor.PocketPC.Stylish.Server.Whiteboard.Default.GetStrokes());
+			// the window opens before the Receiver adds the points
+			PointF[] strokes = Ui.Wait(() => Quanonor.PocketPC.Stylish.Server.Whiteboard.Default.GetStrokes().Length == 3 ? Quanonor.PocketPC.Stylish.Server.Whiteboard.Default.GetStrokes() : null, "strokes added");
+			Assert.Equal(new[] { new PointF(0.1f, 0.5f), new PointF(0.9f, 0.5f), new PointF(-1, -1) }, strokes);
 			Assert.Equal(new byte[] { 241, 1, 0, 0, 0, 1, 0, 0, 0 }, client.Receive());
 			Bitmap drawn = Ui.Paint(server.Form);
 			Assert.True(drawn.GetPixel(server.Form.Width / 2, server.Form.Height / 2).GetBrightness() < 0.5f);

@@ -705,6 +705,7 @@ namespace Quanonor.PocketPC.Stylish.Client {
                 // Hosts are always reached on port 61000.
                 Connector.Default.Connect(new System.Net.IPEndPoint(dialog.IPAddress, 61000));
             }
+            dialog.Dispose();
 
             this.WindowState = FormWindowState.Maximized;
         }
@@ -905,7 +906,9 @@ namespace Quanonor.PocketPC.Stylish.Client {
                 DisclaimerForm disclaimerForm = new DisclaimerForm();
 
                 if(DialogResult.No == disclaimerForm.ShowDialog()) {
-                    Application.Exit();
+                    disclaimerForm.Dispose();
+                    Close();
+                    return;
                 }
 
                 disclaimerForm.Dispose();
@@ -915,6 +918,7 @@ namespace Quanonor.PocketPC.Stylish.Client {
                 WelcomeForm welcomeForm = new WelcomeForm();
 
                 welcomeForm.ShowDialog();
+                welcomeForm.Dispose();
 
                 Settings.Default.ShowWelcomeScreen = false;
                 Settings.Default.Save();
