@@ -180,9 +180,13 @@ public class ServerTests
 			client.Send(Server.EndPoint, Mouse(0, false, 0, 0));
 			Ui.Wait(() => !server.Form.Visible, "whiteboard window closed");
 
-			// the close button shows its normal, hover and pushed images and ends the server
+			// the close button shows its normal, hover and pushed images and ends the server; the X
+			// pointer is put off the window first, so that no real move resets the button's image
+			Ui.Pointer(server.Form, -1, -1, false);
 			client.Send(Server.EndPoint, Whiteboard(2));
-			Ui.Wait(() => server.Form.Visible, "whiteboard window open");
+			// acknowledged once the Receiver has shown and restored the window
+			Assert.Equal(new byte[] { 241, 1, 0, 0, 0, 2, 0, 0, 0 }, client.Receive());
+			Assert.True(server.Form.Visible);
 			Point button = new Point(server.Form.Width - 16 - 32, 30);
 			int[] colours = new int[3];
 			colours[0] = Ui.Paint(server.Form).GetPixel(button.X, button.Y).ToArgb();
