@@ -167,11 +167,10 @@ public class ServerTests
 		{
 			server.Connect(client, "acceptButton");
 			client.Send(Server.EndPoint, Whiteboard(1, 0.1f, 0.5f, 0.9f, 0.5f, -1, -1));
-			Ui.Wait(() => server.Form.Visible, "whiteboard window open");
-			// the window opens before the Receiver adds the points
-			PointF[] strokes = Ui.Wait(() => Quanonor.PocketPC.Stylish.Server.Whiteboard.Default.GetStrokes().Length == 3 ? Quanonor.PocketPC.Stylish.Server.Whiteboard.Default.GetStrokes() : null, "strokes added");
-			Assert.Equal(new[] { new PointF(0.1f, 0.5f), new PointF(0.9f, 0.5f), new PointF(-1, -1) }, strokes);
+			// acknowledged once the Receiver has opened the window and added the points
 			Assert.Equal(new byte[] { 241, 1, 0, 0, 0, 1, 0, 0, 0 }, client.Receive());
+			Assert.True(server.Form.Visible);
+			Assert.Equal(new[] { new PointF(0.1f, 0.5f), new PointF(0.9f, 0.5f), new PointF(-1, -1) }, Quanonor.PocketPC.Stylish.Server.Whiteboard.Default.GetStrokes());
 			Bitmap drawn = Ui.Paint(server.Form);
 			Assert.True(drawn.GetPixel(server.Form.Width / 2, server.Form.Height / 2).GetBrightness() < 0.5f);
 
