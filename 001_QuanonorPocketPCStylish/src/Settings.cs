@@ -36,21 +36,21 @@ namespace Quanonor.PocketPC.Stylish {
 				reader.ReadStartElement("Settings");
 
 				// Elements may come in any order; unknown or unparsable values keep their
-				// defaults.
+				// defaults. A file that is not well-formed XML is a read failure, below.
 				// Nodes that are not read here, such as line breaks or unknown elements, are skipped.
 				while(reader.NodeType != XmlNodeType.EndElement && !reader.EOF) {
 					if(reader.Name.Equals("ShowDisclaimer")) {
 						try {
 							settings.ShowDisclaimer = bool.Parse(reader.ReadElementString());
-						} catch {}
+						} catch (FormatException) {}
 					} else if (reader.Name.Equals("ShowWelcomeScreen")) {
 						try {
 							settings.ShowWelcomeScreen = bool.Parse(reader.ReadElementString());
-						} catch { }
+						} catch (FormatException) { }
 					} else if (reader.Name.Equals("BroadcastAddress")) {
 						try {
 							settings.BroadcastAddress = IPAddress.Parse(reader.ReadElementString());
-						} catch { }
+						} catch (FormatException) { }
 					} else {
 						reader.Skip();
 					}
@@ -59,7 +59,10 @@ namespace Quanonor.PocketPC.Stylish {
 				reader.ReadEndElement();
 			} catch {
 				// Any read failure saves the current values, so a usable file exists on the next
-				// start.
+				// start. The reader lets go of the file first, so that Save can write it.
+				if(reader != null) {
+					reader.Close();
+				}
 				settings.Save();
 			} finally {
 				if(reader != null) {

@@ -54,6 +54,8 @@ public class ConnectionTests
 		using (Client client = new Client())
 		using (Peer server = new Peer())
 		{
+			// a cut-off announcement is dropped, and the client goes on listening
+			server.Send(ClientEndPoint, 240, 4, 100);
 			server.Send(ClientEndPoint, Announcement("desk", "10.0.0.200"));
 			// the announcer's own address joins the announced one
 			Ui.Wait(() => string.Join(" ", Array.ConvertAll(Array.FindAll(Connector.Default.GetNeighbors(), n => n.Name == "desk"), n => n.EndPoint.ToString())) == "127.0.0.1:61000 10.0.0.200:61000", "neighbors");
@@ -133,9 +135,10 @@ public class ConnectionTests
 			Assert.True(dialog.Visible);
 			Assert.False(Connector.Default.IsActive);
 
-			EnterComputer(dialog, "127.0.0.1");
+			// Cancel closes it with the unknown name still in the box
 			Ui.Click(dialog, "cancelButton");
 			Ui.Returns(closed);
+			Assert.False(Connector.Default.IsActive);
 		}
 	}
 

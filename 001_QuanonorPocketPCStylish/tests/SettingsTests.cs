@@ -22,6 +22,13 @@ public class SettingsTests
 		load.Result.BroadcastAddress = IPAddress.Loopback;
 		load.Result.Save();
 		Assert.Equal(IPAddress.Loopback, Settings.LoadFrom(fileName).BroadcastAddress);
+
+		// a file cut off mid-write gives the defaults, which are written back in its place
+		File.WriteAllText(fileName, "<Settings>\n  <ShowWelcomeScreen>False</Show");
+		load = Task.Run(() => Settings.LoadFrom(fileName));
+		Assert.True(load.Wait(5000), "LoadFrom returned");
+		Assert.True(load.Result.ShowWelcomeScreen);
+		Assert.EndsWith("</Settings>", File.ReadAllText(fileName));
 		File.Delete(fileName);
 	}
 }

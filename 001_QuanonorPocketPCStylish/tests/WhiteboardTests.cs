@@ -65,6 +65,8 @@ public class WhiteboardTests
 			client.Stroke(new Point(50, 150), new Point(90, 150));
 			int third = AssertStroke(server.Receive(), client, new Point(50, 150), new Point(90, 150));
 			Assert.Equal(Grey, Pixel(client, 70, 100));
+			// a repeated acknowledgement of the first packet acknowledges none of the later ones
+			Acknowledge(server, first);
 			Acknowledge(server, third);
 			Ui.Wait(() => Pixel(client, 70, 150) == Black, "acknowledged stroke drawn black");
 			Assert.Equal(White, Pixel(client, 70, 100));

@@ -38,6 +38,10 @@ namespace Quanonor.PocketPC.Stylish.Client
 
 		protected override void Dispose(bool disposing)
 		{
+			if (disposing)
+			{
+				this.refreshTimer.Dispose();
+			}
 			base.Dispose(disposing);
 		}
 
@@ -147,6 +151,11 @@ namespace Quanonor.PocketPC.Stylish.Client
 
 		private void ConnectionsDialog_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
+			// a cancelled dialog connects to nothing, so its computer is not looked up
+			if (this.DialogResult == DialogResult.Cancel)
+			{
+				return;
+			}
 			try
 			{
 				this.ipAddress = IPAddress.Parse(this.computerTextBox.Text);

@@ -201,6 +201,8 @@ namespace Quanonor.PocketPC.Stylish.Client
 			}
 			catch
 			{
+				// the connect datagram never left, so there is no connection
+				this.remoteEndPoint = null;
 				this.DestroySocket();
 			}
 		}
@@ -265,9 +267,22 @@ namespace Quanonor.PocketPC.Stylish.Client
 				this.DestroySocket();
 				return;
 			}
+			catch (SocketException)
+			{
+				// an error on the open socket loses this datagram only
+				this.BeginReceiveFrom();
+				return;
+			}
 			byte[] datagram = new byte[bytesRead];
 			Array.Copy(buffer, 0, datagram, 0, bytesRead);
-			this.ProcessDatagram((IPEndPoint) endPoint, datagram);
+			try
+			{
+				this.ProcessDatagram((IPEndPoint) endPoint, datagram);
+			}
+			catch
+			{
+				// a malformed datagram is dropped, and reception goes on
+			}
 			this.BeginReceiveFrom();
 		}
 
@@ -366,9 +381,13 @@ namespace Quanonor.PocketPC.Stylish.Client
 						ackNum[i] = br.ReadInt32();
 					}
 					Array.Sort(ackNum);
-					foreach (int ackSeqNum in ackNum)
+					// SendPacket adds to the pending packets from the UI thread meanwhile
+					lock (this.pendingAckPackets.SyncRoot)
 					{
-						this.ProcessAcknowledgement(ackSeqNum);
+						foreach (int ackSeqNum in ackNum)
+						{
+							this.ProcessAcknowledgement(ackSeqNum);
+						}
 					}
 				}
 			}
@@ -387,6 +406,11 @@ namespace Quanonor.PocketPC.Stylish.Client
 			while (this.pendingAckPackets.Count > 0 && !found)
 			{
 				Packet packet = (Packet) this.pendingAckPackets[0];
+				// an acknowledgement older than every pending packet acknowledges none of them
+				if (packet.SequeceNumber > sequenceNumber)
+				{
+					break;
+				}
 				if (packet.SequeceNumber < sequenceNumber)
 				{
 					packet.Acknowledgement = Acknowledgement.Unacknowledged;
@@ -411,7 +435,10 @@ namespace Quanonor.PocketPC.Stylish.Client
 				// take care packet acknowledgement status
 				packet.Acknowledgement = Acknowledgement.Pending;
 				packet.SequeceNumber = GetSequenceNumber();
-				this.pendingAckPackets.Add(packet);
+				lock (this.pendingAckPackets.SyncRoot)
+				{
+					this.pendingAckPackets.Add(packet);
+				}
 
 				// write header and packet data to stream
 				byte[] datagram;

@@ -631,6 +631,8 @@ namespace Quanonor.PocketPC.Stylish.Client {
                     lastPoint = transformedPoint;
                 }
             }
+
+            pendingPen.Dispose();
         }
 
         #endregion
@@ -645,10 +647,10 @@ namespace Quanonor.PocketPC.Stylish.Client {
 
         /// <summary>
         /// Down, Enter and Up press buttons 1, 2 and 3 on the host; isKeyDown suppresses the stylus
-        /// button while a key is held.
+        /// button while one of them is held, and other keys leave it as it is.
         /// </summary>
         private void MainForm_KeyDown(object sender, KeyEventArgs e) {
-			isKeyDown = true;
+			isKeyDown |= e.KeyCode == Keys.Down || e.KeyCode == Keys.Enter || e.KeyCode == Keys.Up;
 
             if(e.KeyCode == Keys.Down) {
                 Connector.Default.SendMouseDown(1);
@@ -660,7 +662,7 @@ namespace Quanonor.PocketPC.Stylish.Client {
         }
 
         private void MainForm_KeyUp(object sender, KeyEventArgs e) {
-            isKeyDown = false;
+            isKeyDown &= e.KeyCode != Keys.Down && e.KeyCode != Keys.Enter && e.KeyCode != Keys.Up;
 
             if(e.KeyCode == Keys.Down) {
                 Connector.Default.SendMouseUp(1);
@@ -787,6 +789,7 @@ namespace Quanonor.PocketPC.Stylish.Client {
 
         private class ShortcutIcon : IDisposable {
             private static ImageAttributes DefaultImageAttributes = new ImageAttributes();
+            private static Pen BorderPen = new Pen(Color.DarkGray);
 
             private Rectangle bounds;
             private Bitmap bitmap;
@@ -867,7 +870,9 @@ namespace Quanonor.PocketPC.Stylish.Client {
             }
 
             public void Draw(Graphics g) {
-                g.FillRectangle(new SolidBrush(backgroundColor), bounds);
+                using(SolidBrush backgroundBrush = new SolidBrush(backgroundColor)) {
+                    g.FillRectangle(backgroundBrush, bounds);
+                }
 
                 if(!IsSelected) {
                     if (bitmap != null)
@@ -876,7 +881,7 @@ namespace Quanonor.PocketPC.Stylish.Client {
                     }
                     else
                     {
-                        g.DrawRectangle(new Pen(Color.DarkGray), bounds);
+                        g.DrawRectangle(BorderPen, bounds);
                     }
                 } else {
                     if(selectedBitmap != null) {
@@ -886,7 +891,7 @@ namespace Quanonor.PocketPC.Stylish.Client {
                     } else if (bitmap != null) {
                         g.DrawImage(bitmap, bounds, 0, 0, bitmap.Width, bitmap.Height, GraphicsUnit.Pixel, DefaultImageAttributes);
                     } else {
-                        g.DrawRectangle(new Pen(Color.DarkGray), bounds);
+                        g.DrawRectangle(BorderPen, bounds);
                     }
                 }
             }

@@ -14,6 +14,7 @@ namespace Quanonor.PocketPC.Stylish.Client {
 		private Bitmap welcomePenBitmap = null;
 		private static ImageAttributes DefaultImageAttributes;
 		private static SolidBrush WhiteBrush;
+		private static Pen BlackPen;
 
 		private static readonly string WelcomeCaption = "Welcome to Stylish";
         private static readonly string WelcomeText = "Thanks for choosing Stylish, your indispensable presentation companion!";
@@ -33,7 +34,8 @@ namespace Quanonor.PocketPC.Stylish.Client {
 		private int animationIndex = -20;
 
 		static WelcomeForm() {
-			WhiteBrush = new SolidBrush(Color.FromArgb(0xFFFBFF));
+			WhiteBrush = new SolidBrush(Color.FromArgb(unchecked((int)0xFFFFFBFF)));
+			BlackPen = new Pen(Color.Black);
             CaptionFont = new Font(FontFamily.GenericSansSerif, 12, FontStyle.Bold);
             DefaultFont = new Font(FontFamily.GenericSansSerif, 8, FontStyle.Regular);
             SignatureFont = new Font(FontFamily.GenericSansSerif, 8, FontStyle.Bold | FontStyle.Italic);
@@ -166,7 +168,7 @@ namespace Quanonor.PocketPC.Stylish.Client {
 
 			// Draw presentation area
 			backBufferGraphics.DrawRectangle(
-				new Pen(Color.Black),
+				BlackPen,
 				40, // x
 				120, // y
 				160, // width
