@@ -279,7 +279,10 @@ namespace Quanonor.PocketPC.Stylish.Server
 			if (logoBuffer == null)
 			{
 				System.IO.Stream stream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Quanonor.PocketPC.Stylish.Server.logo.gif");
-				logoBuffer = (Bitmap)Bitmap.FromStream(stream);
+				// a copy, since an image read from a stream needs that stream for as long as it lives
+				Image image = Bitmap.FromStream(stream);
+				logoBuffer = new Bitmap(image);
+				image.Dispose();
 				stream.Close();
 			}
 			g.DrawImageUnscaled(logoBuffer, x, y, logoBuffer.Width, logoBuffer.Height);
@@ -335,13 +338,17 @@ namespace Quanonor.PocketPC.Stylish.Server
 					currentStrokePoints.Clear();
 				}
 			}
+			pen.Dispose();
 
 			DrawCloseButton(graphics);
 
 			// Base painting runs on the buffer's graphics so any Paint handlers draw into the
 			// buffer too.
 			base.OnPaint(new PaintEventArgs(graphics, e.ClipRectangle));
-			graphics.DrawRectangle(new Pen(Color.DarkGray, 2.0f), 0, 0, Width - 1, Height - 1);
+			using (Pen borderPen = new Pen(Color.DarkGray, 2.0f))
+			{
+				graphics.DrawRectangle(borderPen, 0, 0, Width - 1, Height - 1);
+			}
 			e.Graphics.DrawImage(buffer, 0, 0);
 		}
 
