@@ -98,8 +98,8 @@ namespace Quanonor.PocketPC.Stylish.Client
 			this.computerTextBox.Location = new System.Drawing.Point(72, 136);
 			this.computerTextBox.Size = new System.Drawing.Size(160, 19);
 			this.computerTextBox.Text = "";
-			this.computerTextBox.LostFocus += new System.EventHandler(this.ipAddressTextBox_LostFocus);
-			this.computerTextBox.GotFocus += new System.EventHandler(this.ipAddressTextBox_GotFocus);
+			this.computerTextBox.LostFocus += new System.EventHandler(this.computerTextBox_LostFocus);
+			this.computerTextBox.GotFocus += new System.EventHandler(this.computerTextBox_GotFocus);
 			// 
 			// computerLabel
 			// 
@@ -219,12 +219,12 @@ namespace Quanonor.PocketPC.Stylish.Client
 			this.computerTextBox.Text = this.GetSelectedIPAddress();
 		}
 
-		private void ipAddressTextBox_GotFocus(object sender, System.EventArgs e)
+		private void computerTextBox_GotFocus(object sender, System.EventArgs e)
 		{
 			this.inputPanel.Enabled = true;
 		}
 
-		private void ipAddressTextBox_LostFocus(object sender, System.EventArgs e)
+		private void computerTextBox_LostFocus(object sender, System.EventArgs e)
 		{
 			this.inputPanel.Enabled = false;
 		}

@@ -308,9 +308,9 @@ namespace Quanonor.PocketPC.Stylish.Client
 				}
 			}
 			bool found = false;
-			foreach (long _ipAddress in ipAddresses)
+			foreach (long ipAddress in ipAddresses)
 			{
-				if (_ipAddress == ep.Address.Address)
+				if (ipAddress == ep.Address.Address)
 				{
 					found = true;
 				}
@@ -407,11 +407,11 @@ namespace Quanonor.PocketPC.Stylish.Client
 			{
 				Packet packet = (Packet) this.pendingAckPackets[0];
 				// an acknowledgement older than every pending packet acknowledges none of them
-				if (packet.SequeceNumber > sequenceNumber)
+				if (packet.SequenceNumber > sequenceNumber)
 				{
 					break;
 				}
-				if (packet.SequeceNumber < sequenceNumber)
+				if (packet.SequenceNumber < sequenceNumber)
 				{
 					packet.Acknowledgement = Acknowledgement.Unacknowledged;
 				}
@@ -434,7 +434,7 @@ namespace Quanonor.PocketPC.Stylish.Client
 			{
 				// take care packet acknowledgement status
 				packet.Acknowledgement = Acknowledgement.Pending;
-				packet.SequeceNumber = GetSequenceNumber();
+				packet.SequenceNumber = GetSequenceNumber();
 				lock (this.pendingAckPackets.SyncRoot)
 				{
 					this.pendingAckPackets.Add(packet);
@@ -448,7 +448,7 @@ namespace Quanonor.PocketPC.Stylish.Client
 				{
 					ms = new MemoryStream();
 					bw = new BinaryWriter(ms);
-					bw.Write(packet.SequeceNumber);
+					bw.Write(packet.SequenceNumber);
 					bw.Write(packet.Command);
 					packet.WriteTo(bw);
 

@@ -33,7 +33,7 @@ namespace Quanonor.PocketPC.Stylish.Client {
 			}
 		}
 
-		public int SequeceNumber {
+		public int SequenceNumber {
 			get {
 				return sequenceNumber;
 			}
