@@ -102,7 +102,7 @@ namespace Quanonor.PocketPC.Stylish.Server
 			this.ShowInTaskbar = false;
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
 			this.Text = "Blocked Clients";
-			this.Load += new System.EventHandler(this.RejectedClientsForm_Load);
+			this.Load += new System.EventHandler(this.BlockedClientsForm_Load);
 			this.ResumeLayout(false);
 		}
 		#endregion
@@ -110,7 +110,7 @@ namespace Quanonor.PocketPC.Stylish.Server
 		/// <summary>
 		/// BeginUpdate/EndUpdate keep the list from redrawing once per added row.
 		/// </summary>
-		private void RejectedClientsForm_Load(object sender, System.EventArgs e)
+		private void BlockedClientsForm_Load(object sender, System.EventArgs e)
 		{
 			rejectedClientsListView.BeginUpdate();
 			rejectedClientsListView.Items.Clear();
