@@ -131,11 +131,10 @@ namespace Quanonor.PocketPC.Stylish.Server
 		/// </summary>
 		private static ListViewItem CreateBlockedClientListViewItem(Receiver.BlockedClient client)
 		{
-			ListViewItem item = new ListViewItem(
+			return new ListViewItem(
 				new string[] {
 								client.Address.ToString(),
 								String.Format("{0:F0} seconds", (client.LastBlock + Receiver.BlockDelay - DateTime.Now).TotalSeconds)});
-			return item;
 		}
 
 		/// <summary>

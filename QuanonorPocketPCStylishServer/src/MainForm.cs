@@ -319,7 +319,7 @@ namespace Quanonor.PocketPC.Stylish.Server
 			PointF emptyPoint = new PointF(-1, -1);
 
 			// Pen width scales with the window: 320 px wide gives 1 px.
-			Pen pen = new Pen(Color.Black, Width / (320f));
+			Pen pen = new Pen(Color.Black, Width / 320f);
 			ArrayList currentStrokePoints = new ArrayList();
 			foreach (PointF point in strokes)
 			{

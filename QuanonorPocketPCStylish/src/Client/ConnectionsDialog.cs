@@ -133,7 +133,7 @@ namespace Quanonor.PocketPC.Stylish.Client
 		private void ConnectionsDialog_Paint(object sender, PaintEventArgs e)
 		{
 			e.Graphics.DrawString("Available computers", BoldFont, BoldFontBrush, 8, 8);
-			e.Graphics.DrawString("Stylish Pocket PC component will probe for Stylish Desktop component via UDP port 61000 every two seconds. You can also specify IP address or hostname for manual connection.", new Font(FontFamily.GenericSansSerif, 8, FontStyle.Regular), new SolidBrush(Color.FromArgb(unchecked((int)0xFFcc0000))), new RectangleF(8, 192, 224, 72));
+			e.Graphics.DrawString("Stylish Pocket PC component will probe for Stylish Desktop component via UDP port 61000 every two seconds. You can also specify IP address or hostname for manual connection.", RegularFont, new SolidBrush(Color.FromArgb(unchecked((int)0xFFcc0000))), new RectangleF(8, 192, 224, 72));
 		}
 
 

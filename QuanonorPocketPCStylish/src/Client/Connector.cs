@@ -242,7 +242,7 @@ namespace Quanonor.PocketPC.Stylish.Client
 		private void BeginReceiveFrom()
 		{
 			byte[] buffer = new byte[2048];
-			EndPoint endPoint = (EndPoint) new IPEndPoint(IPAddress.Any, 0);
+			EndPoint endPoint = new IPEndPoint(IPAddress.Any, 0);
 			try
 			{
 				this.UdpSocket.BeginReceiveFrom(buffer, 0, buffer.Length, SocketFlags.None, ref endPoint, new AsyncCallback(this.EndReceiveFrom), new object[] { buffer, endPoint });
@@ -300,7 +300,7 @@ namespace Quanonor.PocketPC.Stylish.Client
 				byte ipAddressLength = reader.ReadByte();
 				if (ipAddressLength != 4)
 				{
-					byte[] ipAddressBytes = reader.ReadBytes(ipAddressLength);
+					reader.ReadBytes(ipAddressLength);
 				}
 				else
 				{

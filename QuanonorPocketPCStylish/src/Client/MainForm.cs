@@ -320,7 +320,7 @@ namespace Quanonor.PocketPC.Stylish.Client {
                 else if (dy < 0) angle = -(Math.PI / 2);
                 else return;
             } else {
-                angle = Math.Atan((double)dy / (double)dx);
+                angle = Math.Atan((double)dy / dx);
 
                 // Atan only returns angles in (-π/2, π/2), so adding π covers the left half-plane.
                 if(dx < 0) angle += Math.PI;
@@ -390,7 +390,7 @@ namespace Quanonor.PocketPC.Stylish.Client {
                 } else {
                     // Points are stored normalised and rotated, so they do not depend on the
                     // screen size; (-1, -1) is kept as a stroke break.
-                    whiteboardPendingPoints.Add(new PointF(1.0f - (float)y / (float)this.Height, (float)x / (float)this.Width));
+                    whiteboardPendingPoints.Add(new PointF(1.0f - (float)y / this.Height, (float)x / this.Width));
                 }
             }
 
